@@ -1,0 +1,7 @@
+namespace talnoVik.Common
+{
+    public interface ICommonSettingsProvider
+    {
+        int UnObfuscatedCharacterLength { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace talnoVik.Common
+{
+    public interface ITimeProvider
+    {
+        DateTime Now { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace talnoVik.Common
+{
+    public class TimeProvider : ITimeProvider
+    {
+        public DateTime Now => DateTime.Now;
+    }
+}

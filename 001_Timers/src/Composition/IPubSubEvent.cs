@@ -1,0 +1,7 @@
+namespace talnoVik.Common.Composition
+{
+    public interface IPubSubEvent
+    {
+	    object Sender { get; }
+	}
+}

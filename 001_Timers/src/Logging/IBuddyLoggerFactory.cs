@@ -1,0 +1,8 @@
+namespace talnoVik.Common.Logging
+{
+	public interface IBuddyLoggerFactory
+	{
+		IBuddyLogger GetLoggerFor<T>();
+		void ShutdownAllLogging();
+	}
+}

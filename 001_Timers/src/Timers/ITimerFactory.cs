@@ -1,0 +1,7 @@
+namespace talnoVik.Common.Timers
+{
+    public interface ITimerFactory
+    {
+        IThreadingTimer GetNewThreadingTimer();
+    }
+}

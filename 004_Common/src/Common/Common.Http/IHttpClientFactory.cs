@@ -1,0 +1,7 @@
+namespace talnoVik.Common.Http
+{
+    public interface IHttpClientFactory
+    {
+        IHttpClientProvider Get(IHostConfiguration hostConfig);
+    }
+}

@@ -1,0 +1,9 @@
+namespace myGPBuddyCleanupTool;
+
+public enum MessageType
+{
+    Info,
+    Error,
+    Warning,
+    Completion
+}

@@ -1,0 +1,12 @@
+using talnoVik.Common.Composition;
+
+namespace myGPBuddyWidgetManager.AggregateEvents
+{
+    public class FinishedShowingBuddyStateEvent : PubSubEvent
+    {
+        public FinishedShowingBuddyStateEvent(object sender)
+            : base(sender)
+        {
+        }
+    }
+}

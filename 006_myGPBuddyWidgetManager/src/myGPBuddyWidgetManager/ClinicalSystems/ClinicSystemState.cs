@@ -1,0 +1,8 @@
+namespace myGPBuddyWidgetManager.ClinicalSystems
+{
+    public enum ClinicSystemState
+    {
+        Shutdown,
+        Running
+    }
+}

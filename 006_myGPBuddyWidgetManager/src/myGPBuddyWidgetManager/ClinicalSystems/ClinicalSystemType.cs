@@ -1,0 +1,10 @@
+namespace myGPBuddyWidgetManager.ClinicalSystems
+{
+    public enum ClinicalSystemType
+    {
+        Emis = 1,
+        SystmOne,
+        Demo,
+        Other
+    }
+}

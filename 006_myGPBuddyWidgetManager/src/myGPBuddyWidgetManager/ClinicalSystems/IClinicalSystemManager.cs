@@ -1,0 +1,8 @@
+namespace myGPBuddyWidgetManager.ClinicalSystems
+{
+    public interface IClinicalSystemManager
+    {
+        void Start(ClinicalSystemType? clinicalSystemType);
+        void Stop();
+    }
+}

@@ -1,0 +1,7 @@
+namespace myGPBuddyWidgetManager.ClinicalSystems
+{
+    public interface IClinicalSystemMonitorFactory
+    {
+        IClinicalSystemMonitor Get(ClinicalSystemType clinicalSystemType);
+    }
+}

@@ -1,0 +1,9 @@
+namespace myGPBuddyWidgetManager.Data
+{
+    public enum ProductType
+    {
+        UnKnown = 0,
+        BuddyWidget = 1,
+        BuddyWidgetManager = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace myGPBuddyWidgetManager
+{
+    public interface ISystemTrayManager
+    {
+        void Start();
+        void Stop();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace myGPBuddyWidgetManager.Repositories.Auth
+{
+    public interface IBuddyAuthenticationRepository
+    {
+        Task<bool> IsAccessibleAsync();
+    }
+}

@@ -1,0 +1,10 @@
+using talnoVik.Common.Http;
+
+namespace myGPBuddyWidgetManager.Repositories.Configs
+{
+    public interface IApplicationInformationHostConfiguration : IHostConfiguration
+    {
+        string InstallersEndpoint { get; }
+        string GetInstallerDownloadEndpoint(string installerId);
+    }
+}

@@ -1,0 +1,10 @@
+using myGPBuddyWidgetManager.ClinicalSystems;
+
+namespace myGPBuddyWidgetManager.Repositories
+{
+    public interface ISystemInformationRepository
+    {
+        string GetInstalledVersionInformation();
+        ClinicalSystemType? GetClinicalRecordsSystemType();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Drawing;
+
+namespace myGPBuddyWidgetManager.ResourceProviders
+{
+    public interface IIconResourceProvider
+    {
+        Icon MyGPIcon { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace myGPBuddyWidgetManager.ResourceProviders
+{
+    public interface IResourceProvider
+    {
+        IIconResourceProvider Icons { get; }
+        ITextResourceProvider Texts { get; }
+    }
+}

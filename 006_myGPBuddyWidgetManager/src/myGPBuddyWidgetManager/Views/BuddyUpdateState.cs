@@ -1,0 +1,12 @@
+namespace myGPBuddyWidgetManager.Views
+{
+    public enum BuddyUpdateState
+    {
+        Unknown,
+        UpToDate,
+        Pending,
+        Updating,
+        ReloadingBuddy,
+        Failed
+    }
+}

@@ -15,6 +15,7 @@ using myGPBuddyWidgetManager.Data;
 using myGPBuddyWidgetManager.Repositories;
 using myGPBuddyWidgetManager.Repositories.Auth;
 using myGPBuddyWidgetManager.Settings;
+using StateData = myGPBuddyWidgetManager.State.ISystemState;
 
 namespace myGPBuddyWidgetManager.State;
 

@@ -57,7 +57,7 @@ namespace myGPBuddyWidgetManager.UpdateRunners
                 return;
             }
 
-            if (actionInfo.NewState == ClinicSystemState.NotRunning)
+            if (actionInfo.NewState == ClinicSystemState.Shutdown)
             {
                 _logger.Debug("Asking Buddy Widget to stop.");
                 _eventAggregator.Publish(new InterProcessMessagePostEvent(this, StopMessage));

@@ -252,7 +252,7 @@ namespace myGPBuddyWidgetManager.ViewModels
                 return;
             }
 
-            if (BuddyUpdateState == BuddyUpdateState.ReloadingBuddy && _state.InstallRunnerState == InstallRunnerState.None)
+            if (BuddyUpdateState == BuddyUpdateState.ReloadingBuddy && _state.InstallRunnerState == InstallRunnerState.Idle)
             {
                 _logger.Debug($"Setting {nameof(BuddyUpdateState)} to {BuddyUpdateState.UpToDate} because reloading has been notified.");
                 BuddyUpdateState = BuddyUpdateState.UpToDate;

@@ -45,7 +45,7 @@ namespace myGPBuddyWidgetManager.Repositories
 	        }
 	        catch (talnoVikFileSystemException downloadException)
 	        {
-		        Logger.Error(downloadException, downloadException.Message, methodName: nameof(CacheBuddyInstaller));
+		        Logger.Error(downloadException, downloadException.Message, callerMemberName: nameof(CacheBuddyInstaller));
 		        throw;
 	        }
         }

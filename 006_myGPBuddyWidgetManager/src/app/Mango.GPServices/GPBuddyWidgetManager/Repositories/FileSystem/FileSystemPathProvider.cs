@@ -47,7 +47,7 @@ namespace myGPBuddyWidgetManager.Repositories.FileSystem
 
         private bool IsInstallerLogPathOk()
         {
-	        var directoryResponse =  _fileSystemRepository.CheckDirectoryPath(_installerLogsFolder, CheckDirectoryAction.Get);
+	        var directoryResponse =  _fileSystemRepository.CheckDirectoryPath(_installerLogsFolder, CheckDirectoryAction.CreateIfAbsent);
 	        if (!directoryResponse.DirectoryPathIsAccessible)
 	        {
 		        _logger.Warn("The Buddy installer logs directory does not exists or is not accessible.");
@@ -58,7 +58,7 @@ namespace myGPBuddyWidgetManager.Repositories.FileSystem
 
         public string GetMsiPath(string msiName)
 		{
-            var directoryResponse =_fileSystemRepository.CheckDirectoryPath(_installersFolder, CheckDirectoryAction.Get);
+            var directoryResponse =_fileSystemRepository.CheckDirectoryPath(_installersFolder, CheckDirectoryAction.CreateIfAbsent);
             if (!directoryResponse.Succeeded || !directoryResponse.DirectoryPathIsAccessible)
 			{
                 _logger.Error(directoryResponse.Exception, $"{_installersFolder} could not be created or is not accessible.");

@@ -1,0 +1,6 @@
+namespace myGPBuddyWidgetManager.UpdateRunners
+{
+    public interface IAppUpdater
+    {
+    }
+}

@@ -119,7 +119,9 @@ internal class Program
                 UpdateBuddyConfig();
                 return;
             case Option.ExecuteCommandFile:
+                Messages.Clear();
                 ExecuteCommandFile();
+                PrintMessagesOfInterest();
                 return;
         }
     }

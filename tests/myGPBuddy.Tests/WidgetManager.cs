@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
@@ -41,10 +42,12 @@ namespace myGPBuddy.Tests
     internal sealed class WidgetManager : IDisposable
     {
         internal const string BuddyKey = @"Software\talnoVik\myGPBuddy";
+        internal const string PipeName = "BuddyPipe_2201200900";
         private const int WaitMilliseconds = 20000;
 
         private readonly List<IPubSubEvent> _events = new();
         private readonly List<string> _installers = new();
+        private bool _pipeServerStarted;
 
         internal WidgetManager()
         {
@@ -123,6 +126,12 @@ namespace myGPBuddy.Tests
                 e.PropertyName == propertyName && Equals(e.NewValue, value)).NewValue;
         }
 
+        internal void StartPipeServer()
+        {
+            Resolve<IInterProcessCommsServer>().Start();
+            _pipeServerStarted = true;
+        }
+
         internal static void SetBuddyRegistry(string installedVersion, int clinicalSystemType)
         {
             using RegistryKey key = Registry.CurrentUser.CreateSubKey(BuddyKey);
@@ -152,6 +161,22 @@ namespace myGPBuddy.Tests
         public void Dispose()
         {
             Resolve<ISystemState>().ShutDown();
+            if (_pipeServerStarted)
+            {
+                // The server stops at its next message: a client lets one that waits for a connection reach it.
+                Resolve<IInterProcessCommsServer>().Stop();
+                using NamedPipeClientStream pipe = new(".", PipeName, PipeDirection.In);
+                try
+                {
+                    pipe.Connect(1000);
+                    new StreamReader(pipe).ReadToEnd();
+                }
+                catch (Exception e) when (e is IOException || e is TimeoutException)
+                {
+                    // no server was waiting
+                }
+            }
+
             Registry.CurrentUser.DeleteSubKeyTree(BuddyKey, false);
             foreach (string installer in _installers)
                 File.Delete(installer);

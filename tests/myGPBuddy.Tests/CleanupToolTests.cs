@@ -75,6 +75,30 @@ namespace myGPBuddy.Tests
         }
 
         [Fact]
+        public void FileThatCannotBeDeletedIsCountedAsAnErrorAndTheCleanupGoesOn()
+        {
+            string lockedExe = CreateFile(BuddyFolder, "Bin", "myGPBuddyV2.exe");
+            string buddyLog = CreateFile(BuddyFolder, "Logs", "buddy.log");
+            string buddyKey = CreateRegistryKey(UserStore, @"Software\talnoVik\myGPBuddy", "InstalledVersion");
+            SetImmutable(lockedExe, true);
+
+            string output;
+            try
+            {
+                output = RunTool("1");
+            }
+            finally
+            {
+                SetImmutable(lockedExe, false);
+            }
+
+            Assert.Contains("myGPBuddy Cleaned, 1 error(s)", output);
+            Assert.True(File.Exists(lockedExe));
+            Assert.False(File.Exists(buddyLog));
+            Assert.False(Directory.Exists(buddyKey));
+        }
+
+        [Fact]
         public void Option2RemovesWidgetManagerFilesRunValueAndMachineSettings()
         {
             string bwmFile = CreateFile(BwmFolder, "Installers", "x.msi");
@@ -224,6 +248,16 @@ namespace myGPBuddy.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, path);
             return path;
+        }
+
+        /// <summary>
+        /// Locks a file as a file in use is locked on Windows: even root cannot delete an immutable file.
+        /// </summary>
+        private static void SetImmutable(string path, bool immutable)
+        {
+            using Process chattr = Process.Start("chattr", $"{(immutable ? "+i" : "-i")} \"{path}\"");
+            chattr.WaitForExit();
+            Assert.Equal(0, chattr.ExitCode);
         }
 
         private ProcessStartInfo GetStartInfo(string fileName, string arguments)

@@ -94,7 +94,6 @@ class AppFileCleaner : Logger
         catch (Exception e)
         {
             LogMessage("Could not delete " + path + " (" + e.Message + ")", MessageType.Error);
-            throw;
         }
     }
 }

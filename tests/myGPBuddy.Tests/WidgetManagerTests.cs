@@ -87,6 +87,20 @@ namespace myGPBuddy.Tests
         }
 
         [Fact]
+        public void RunningWidgetManagerVersionIsNotReportedAsNew()
+        {
+            string runningVersion = typeof(StateManager).Assembly.GetName().Version.ToString();
+            using UpdateService service = new("BW_2.1.0_42.msi", $"BWM_{runningVersion}_7.msi");
+            _widgetManager.InstallerPath("BW_2.1.0_42.msi");
+            ISystemState state = _widgetManager.Resolve<ISystemState>();
+
+            state.StartUp();
+
+            _widgetManager.WaitFor<NewApplicationVersionReadyEvent>(e => e.AppInfo.InstallerId == "BW_2.1.0_42");
+            Assert.Null(state.AvailableBwmInfo);
+        }
+
+        [Fact]
         public void InstallerTheServiceCannotSendIsReportedMissing()
         {
             using UpdateService service = new();
@@ -107,6 +121,7 @@ namespace myGPBuddy.Tests
             _widgetManager.Resolve<ISystemState>();
 
             _widgetManager.Events.Publish(new UpdateAppRequestEvent(this, info));
+            _widgetManager.Events.Publish(new UpdateAppRequestEvent(this, info)); // while the first installer runs
 
             _widgetManager.WaitFor<InstallCompletedEvent>(e => e.ProductType == ProductType.BuddyWidget && e.Version == "2.1.0");
             _widgetManager.WaitForProperty(nameof(ISystemState.InstallRunnerState), InstallRunnerState.Idle);
@@ -115,7 +130,7 @@ namespace myGPBuddy.Tests
         }
 
         [Fact]
-        public void BuddyInstallOfAMissingPackageFails()
+        public void BuddyInstallOfAMissingPackageFailsAndCanBeTriedAgain()
         {
             ApplicationVersionInfo info = WidgetManager.Info("BW", "2.1.0", 42);
             _widgetManager.InstallerPath(info.InstallerFileName);
@@ -127,6 +142,21 @@ namespace myGPBuddy.Tests
             Assert.Equal(new object[] { InstallRunnerState.Running, InstallRunnerState.LastInstallFailed }, InstallRunnerStates());
             Assert.Equal(InstallRunnerState.LastInstallFailed, state.InstallRunnerState);
             Assert.Empty(_widgetManager.Recorded<InstallCompletedEvent>());
+
+            File.WriteAllText(_widgetManager.InstallerPath(info.InstallerFileName), "installer");
+            _widgetManager.Events.Publish(new UpdateAppRequestEvent(this, info));
+            _widgetManager.WaitFor<InstallCompletedEvent>(e => e.ProductType == ProductType.BuddyWidget);
+        }
+
+        [Fact]
+        public void FailedWidgetManagerInstallIsShownAsFailed()
+        {
+            ISystemState state = _widgetManager.Resolve<ISystemState>();
+
+            _widgetManager.Events.Publish(new InstallStartingEvent(this, ProductType.BuddyWidgetManager));
+            _widgetManager.Events.Publish(new InstallFailedEvent(this, ProductType.BuddyWidgetManager, "3.0.0"));
+
+            Assert.Equal(InstallRunnerState.LastInstallFailed, state.InstallRunnerState);
         }
 
         [Fact]

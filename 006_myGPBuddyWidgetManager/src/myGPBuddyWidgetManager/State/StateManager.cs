@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using talnoVik.Common;
 using talnoVik.Common.Composition;
@@ -339,11 +340,6 @@ public class StateManager : IStateManager
     {
         _logger.Info($"Installation failed notification received ({actionInfo.ProductType}).", nameof(OnInstallFailedEvent));
 
-        if (actionInfo.ProductType != ProductType.BuddyWidget)
-        {
-            return;
-        }
-
         PublishInstallationState(InstallRunnerState.LastInstallFailed);
     }
 
@@ -402,7 +398,7 @@ public class StateManager : IStateManager
     private readonly ConcurrentDictionary<ProductType, string>   _installedVersions = new (new Dictionary<ProductType, string>
     {
         { ProductType.BuddyWidget , string.Empty},
-        { ProductType.BuddyWidgetManager, string.Empty }
+        { ProductType.BuddyWidgetManager, Assembly.GetExecutingAssembly().GetName().Version.ToString() }
     });
 
     private readonly object _isRunningLock = new ();

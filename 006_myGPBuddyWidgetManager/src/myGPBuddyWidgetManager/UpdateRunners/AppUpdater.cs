@@ -129,6 +129,7 @@ public class AppUpdater : IAppUpdater
             _logger.Warn($"installer did not complete successfully, exit code was {exitCode}) ({setup.InstallParams}).",
                          nameof(FinalizeInstallation));
 
+            ResetIsUpdating(this);
             _eventAggregator.Publish(new InstallFailedEvent(this, appInfo.ProductType, appInfo.ProductVersion));
         }
     }
@@ -149,9 +150,12 @@ public class AppUpdater : IAppUpdater
         {
             _logger.Info($"Checking to see if an installer is already running ({_isUpdating}).", nameof(GetInstallerSetup));
 
-            return _isUpdating || !TryGetMsiPath(appInfo, out var msiPath)
+            var setup = _isUpdating || !TryGetMsiPath(appInfo, out var msiPath)
                 ? InstallerSetup.BadSetup
                 : new InstallerSetup(true, msiPath, GetInstallParams(appInfo, msiPath));
+
+            _isUpdating |= setup.CanRun;
+            return setup;
         }
     }
 

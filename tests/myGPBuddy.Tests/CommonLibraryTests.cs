@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -37,6 +38,21 @@ namespace myGPBuddy.Tests
 
             await Assert.ThrowsAsync<AlnelixHttpGetException>(() => repository.GetLatestApplicationVersionInfo(ProductType.BuddyWidget));
             await Assert.ThrowsAsync<DeserializationException>(() => JsonReader.Read<object>(new StringContent("{ not json")));
+        }
+
+        [Fact]
+        public async Task HttpRepositoryEscapesEachQueryValueAndSendsBodiesAsJson()
+        {
+            RecordingClient client = new();
+            Repository repository = new(client, _loggerFactory.GetLoggerFor<Repository>());
+
+            await repository.Get("v1/installers", new Dictionary<string, string> { { "name", "a&b=c d" }, { "type", "BW" } });
+            await repository.Post(new { id = 1 });
+            await repository.Put(new { id = 1 });
+
+            Assert.Equal("v1/installers?name=a%26b%3Dc%20d&type=BW", client.RequestUris[0]);
+            Assert.Equal("application/json", client.Contents[1].Headers.ContentType.MediaType);
+            Assert.Equal("application/json", client.Contents[2].Headers.ContentType.MediaType);
         }
 
         [Fact]
@@ -116,6 +132,46 @@ namespace myGPBuddy.Tests
         {
             public TestEvent() : base(null)
             {
+            }
+        }
+
+        private sealed class Repository : HttpRepositoryBase
+        {
+            internal Repository(IHttpClientFactory clientFactory, IBuddyLogger logger) : base(null, clientFactory, logger)
+            {
+            }
+
+            internal Task<HttpContent> Get(string endPoint, Dictionary<string, string> queryParams) => GetAsync(endPoint, queryParams);
+
+            internal Task<HttpContent> Post(object body) => PostAsync("v1/items", body);
+
+            internal Task<HttpContent> Put(object body) => PutAsync("v1/items", body);
+        }
+
+        /// <summary>
+        /// Records what the repository asks its HTTP client for, and answers 200.
+        /// </summary>
+        private sealed class RecordingClient : IHttpClientFactory, IHttpClientProvider
+        {
+            internal List<string> RequestUris { get; } = new();
+
+            internal List<HttpContent> Contents { get; } = new();
+
+            public Uri BaseAddress => new("http://localhost:5080/");
+
+            public IHttpClientProvider Get(IHostConfiguration hostConfig) => this;
+
+            public Task<HttpResponseMessage> GetAsync(string requestUri) => Record(requestUri, null);
+
+            public Task<HttpResponseMessage> PostAsync(string requestUri, HttpContent content) => Record(requestUri, content);
+
+            public Task<HttpResponseMessage> PutAsync(string requestUrl, HttpContent content) => Record(requestUrl, content);
+
+            private Task<HttpResponseMessage> Record(string requestUri, HttpContent content)
+            {
+                RequestUris.Add(requestUri);
+                Contents.Add(content);
+                return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK));
             }
         }
 

@@ -28,7 +28,7 @@ namespace talnoVik.Common.Http
             try
             {
                 Logger.Debug($"Making HTTP GET request to '{_client.BaseAddress}{endPoint}'.");
-                var endpointWithQueryParams = Uri.EscapeUriString(endPoint + GetQueryString(queryParams));
+                var endpointWithQueryParams = Uri.EscapeUriString(endPoint) + GetQueryString(queryParams);
 
                 var response = await _client.GetAsync(endpointWithQueryParams);
 
@@ -59,7 +59,7 @@ namespace talnoVik.Common.Http
 
             foreach (var equal in queryParams)
             {
-                queryStringBuilder.Append(prefix + equal.Key + "=" + equal.Value);
+                queryStringBuilder.Append(prefix + Uri.EscapeDataString(equal.Key) + "=" + Uri.EscapeDataString(equal.Value));
 
                 prefix = "&";
             }
@@ -81,7 +81,7 @@ namespace talnoVik.Common.Http
             {
                 Logger.Debug("Making HTTP POST request.");
 
-                var httpContent = new StringContent(SerializeAsJson(body));
+                var httpContent = new StringContent(SerializeAsJson(body), Encoding.UTF8, "application/json");
                 var response = (await _client.PostAsync(endPoint, httpContent)).EnsureSuccessStatusCode();
 
                 Logger.Debug("Made HTTP POST Request.");
@@ -120,7 +120,7 @@ namespace talnoVik.Common.Http
 
             try
             {
-                var httpContent = new StringContent(SerializeAsJson(body));
+                var httpContent = new StringContent(SerializeAsJson(body), Encoding.UTF8, "application/json");
 
                 Logger.Debug($"Making HTTP PUT request.");
                 var response = (await _client.PutAsync(endPoint, httpContent)).EnsureSuccessStatusCode();

@@ -16,7 +16,6 @@ using myGPBuddyWidgetManager.Data;
 using myGPBuddyWidgetManager.Repositories;
 using myGPBuddyWidgetManager.Repositories.Auth;
 using myGPBuddyWidgetManager.Settings;
-using StateData = myGPBuddyWidgetManager.State.ISystemState;
 
 namespace myGPBuddyWidgetManager.State;
 
@@ -194,7 +193,7 @@ public class StateManager : IStateManager
 
         _installedVersions.AddOrUpdate(ProductType.BuddyWidget, newVersion, (_, _) => newVersion);
 
-        AddUpdate(nameof(StateData.InstalledWidgetVersion), newVersion);
+        AddUpdate(nameof(ISystemState.InstalledWidgetVersion), newVersion);
         return Task.CompletedTask;
     }
 
@@ -210,7 +209,7 @@ public class StateManager : IStateManager
         }
 
         _clinicalSystemRecordType = newClinicalSystemType;
-        AddUpdate(nameof(StateData.ClinicalSystemType), newClinicalSystemType);
+        AddUpdate(nameof(ISystemState.ClinicalSystemType), newClinicalSystemType);
 
         return Task.CompletedTask;
     }
@@ -248,8 +247,8 @@ public class StateManager : IStateManager
     {
         return productType switch
         {
-            ProductType.BuddyWidget=> nameof(StateData.AvailableWidgetInfo),
-            ProductType.BuddyWidgetManager=> nameof(StateData.AvailableBwmInfo),
+            ProductType.BuddyWidget=> nameof(ISystemState.AvailableWidgetInfo),
+            ProductType.BuddyWidgetManager=> nameof(ISystemState.AvailableBwmInfo),
             _=>"?"
         };
     }
@@ -279,7 +278,7 @@ public class StateManager : IStateManager
             _logger.Info("Auth service is accessible.", nameof(CheckInfrastructureHealth));
         }
 
-        AddUpdate(nameof(StateData.IsAuthServiceOk), isAccessible);
+        AddUpdate(nameof(ISystemState.IsAuthServiceOk), isAccessible);
     }
 
     private bool IsNewVersionOfAppAvailable(ApplicationVersionInfo? info)
@@ -298,7 +297,7 @@ public class StateManager : IStateManager
     {
         var isAdmin = _windowsUserFactory.GetCurrentUserInfo().IsAdminUser;
         _logger.Debug($"Is admin user = {isAdmin}.", nameof(CheckIsAdminUser));
-        AddUpdate(nameof(StateData.IsAdminUser), isAdmin);
+        AddUpdate(nameof(ISystemState.IsAdminUser), isAdmin);
     }
 
     public string GetInstalledBuddyVersion()
@@ -319,7 +318,7 @@ public class StateManager : IStateManager
     private void OnInstallStartingEvent(InstallStartingEvent actionInfo)
     {
         _logger.Info($"Installation starting notification received ({actionInfo.ProductType}).", nameof(OnInstallStartingEvent));
-        AddUpdate(nameof(StateData.InstallRunnerState), InstallRunnerState.Running);
+        AddUpdate(nameof(ISystemState.InstallRunnerState), InstallRunnerState.Running);
         PublishUpdates();
     }
 
@@ -345,7 +344,7 @@ public class StateManager : IStateManager
 
     private void PublishInstallationState(InstallRunnerState state)
     {
-        AddUpdate(nameof(StateData.InstallRunnerState), state);
+        AddUpdate(nameof(ISystemState.InstallRunnerState), state);
         PublishUpdates();
     }
 

@@ -25,15 +25,15 @@ internal class ConfigUpdater
     private static void UpdateBindingDependencyVersion(XmlNode? root, XmlNamespaceManager nsm,
         string assemblyName, (string, string)[] attrs)
     {
-        XmlNode? nsmNode = root?.SelectSingleNode(
+        XmlNode? assemblyIdentityNode = root?.SelectSingleNode(
             $"runtime//tns:assemblyBinding//tns:dependentAssembly//tns:assemblyIdentity[@name=\"{assemblyName}\"]",
             nsm);
 
-        var theTargetNode =
-            nsmNode?.ParentNode?.SelectSingleNode("tns:bindingRedirect", nsm);
+        var bindingRedirectNode =
+            assemblyIdentityNode?.ParentNode?.SelectSingleNode("tns:bindingRedirect", nsm);
 
         foreach ((string, string) attr in attrs)
-            ((XmlElement?)theTargetNode)?.SetAttribute(attr.Item1, attr.Item2);
+            ((XmlElement?)bindingRedirectNode)?.SetAttribute(attr.Item1, attr.Item2);
     }
 
     private static XmlNamespaceManager GetNamespaceManager(XmlDocument doc)

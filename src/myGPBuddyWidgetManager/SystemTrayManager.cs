@@ -115,19 +115,19 @@ namespace myGPBuddyWidgetManager
 
         private NotifyIcon GetNotifyIcon(IResourceProvider resources)
         {
-            var contextMenu = new NotifyIcon
+            var notifyIcon = new NotifyIcon
             {
                 Icon = resources.Icons.MyGPIcon,
                 Text = resources.Texts.NotifyIconText,
                 ContextMenuStrip = new ContextMenuStrip(),
             };
-            contextMenu.ContextMenuStrip.Text = resources.Texts.NotifyIconText;
-            contextMenu.ContextMenuStrip.Items.Add(resources.Texts.StatusButtonText, null, OnStatusClicked);
-            contextMenu.ContextMenuStrip.Items.Add(resources.Texts.QuitButtonText, null, OnQuitClicked);
-            contextMenu.ContextMenuStrip.Opened += ContextStripOpened;
-            contextMenu.ContextMenuStrip.Closed += ContextStripClosed;
-            contextMenu.Visible = true;
-            return contextMenu;
+            notifyIcon.ContextMenuStrip.Text = resources.Texts.NotifyIconText;
+            notifyIcon.ContextMenuStrip.Items.Add(resources.Texts.StatusButtonText, null, OnStatusClicked);
+            notifyIcon.ContextMenuStrip.Items.Add(resources.Texts.QuitButtonText, null, OnQuitClicked);
+            notifyIcon.ContextMenuStrip.Opened += ContextStripOpened;
+            notifyIcon.ContextMenuStrip.Closed += ContextStripClosed;
+            notifyIcon.Visible = true;
+            return notifyIcon;
         }
         
         public void Start()

@@ -57,9 +57,9 @@ namespace talnoVik.Common.Http
             var prefix = "?";
             var queryStringBuilder = new StringBuilder();
 
-            foreach (var equal in queryParams)
+            foreach (var queryParam in queryParams)
             {
-                queryStringBuilder.Append(prefix + Uri.EscapeDataString(equal.Key) + "=" + Uri.EscapeDataString(equal.Value));
+                queryStringBuilder.Append(prefix + Uri.EscapeDataString(queryParam.Key) + "=" + Uri.EscapeDataString(queryParam.Value));
 
                 prefix = "&";
             }

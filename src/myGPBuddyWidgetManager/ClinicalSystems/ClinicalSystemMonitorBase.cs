@@ -8,7 +8,7 @@ namespace myGPBuddyWidgetManager.ClinicalSystems
 {
     /// <summary>
     /// Base class for all clinical records system monitors to derive from.
-    /// The derived class must implement GetClinicalClinicSystemState. This should do the checking for the activity of the clinical records system
+    /// The derived class must implement GetClinicSystemState. This should do the checking for the activity of the clinical records system
     /// </summary>
     public abstract class ClinicalSystemMonitorBase : IClinicalSystemMonitor
     {
@@ -54,7 +54,7 @@ namespace myGPBuddyWidgetManager.ClinicalSystems
 
         #region Abstract and Protected members
 
-        protected abstract ClinicSystemState GetClinicalClinicSystemState();
+        protected abstract ClinicSystemState GetClinicSystemState();
 
         #endregion // Abstract and Protected members
 
@@ -70,7 +70,7 @@ namespace myGPBuddyWidgetManager.ClinicalSystems
         {
             Logger.Debug("Checking Clinical System state.", nameof(CheckClinicalSystemState));
 
-            var newState = GetClinicalClinicSystemState();
+            var newState = GetClinicSystemState();
 
             Logger.Debug($"Clinical system state is {newState}.", nameof(CheckClinicalSystemState));
 

@@ -25,14 +25,14 @@ namespace myGPBuddyWidgetManager.ClinicalSystems
 
         #region Private Methods
 
-        protected override ClinicSystemState GetClinicalClinicSystemState()
+        protected override ClinicSystemState GetClinicSystemState()
         {
-            Logger.Debug("Checking Emis state.", nameof(GetClinicalClinicSystemState));
+            Logger.Debug("Checking Emis state.", nameof(GetClinicSystemState));
             // Get a list containing any running EmisWeb processes
             var processList = Process.GetProcessesByName(EmisProcessName).ToList();
             // If there are none - EMIS is shut down, and vice versa
             var state = processList.Any() ? ClinicSystemState.Running : ClinicSystemState.Shutdown;
-            Logger.Trace($"Emis state is {state}.", nameof(GetClinicalClinicSystemState));
+            Logger.Trace($"Emis state is {state}.", nameof(GetClinicSystemState));
 
             return state;
         }

@@ -26,14 +26,14 @@ namespace myGPBuddyWidgetManager.ClinicalSystems
 
         #region Private Methods
 
-        protected override ClinicSystemState GetClinicalClinicSystemState()
+        protected override ClinicSystemState GetClinicSystemState()
         {
-            Logger.Debug("Checking TPP state.", nameof(GetClinicalClinicSystemState));
+            Logger.Debug("Checking TPP state.", nameof(GetClinicSystemState));
             // Get a list containing any running TPP processes whose main window title begins with a specific string
             var processList = Process.GetProcessesByName(SystmOneProcessName).Where(p => p.MainWindowTitle.StartsWith(SystmOneWindowBeginsWith)).ToList();
             // If there are none - TPP is shut down, and vice versa
             var state = processList.Any() ? ClinicSystemState.Running : ClinicSystemState.Shutdown;
-            Logger.Trace($"TPP state is {state}.", nameof(GetClinicalClinicSystemState));
+            Logger.Trace($"TPP state is {state}.", nameof(GetClinicSystemState));
 
             return state;
         }

@@ -161,9 +161,9 @@ namespace myGPBuddyWidgetManager.InterProcess
             {
                 tempList.Add(nextMessage);
             }
-            foreach (var x in tempList)
+            foreach (var queuedMessage in tempList)
             {
-                _messageQueue.Enqueue(x);
+                _messageQueue.Enqueue(queuedMessage);
             }
 
             _restartRequested = true;

@@ -32,7 +32,7 @@ namespace myGPBuddyWidgetManager.Repositories
 
         public async Task<ApplicationVersionInfo?> GetLatestApplicationVersionInfo(ProductType productType)
         {
-           return GetLatestBuddyVersionFromList(await GetDataFromContentAsync<ApplicationVersionInfoData>(await GetVersionInfoList()), productType);
+           return GetLatestVersionFromList(await GetDataFromContentAsync<ApplicationVersionInfoData>(await GetVersionInfoList()), productType);
         }
 
         public async Task CacheBuddyInstaller(string installerId, string filePath)
@@ -63,7 +63,7 @@ namespace myGPBuddyWidgetManager.Repositories
             return result;
 		}
 
-		private ApplicationVersionInfo? GetLatestBuddyVersionFromList(ApplicationVersionInfoData appInfos, ProductType productType)
+		private ApplicationVersionInfo? GetLatestVersionFromList(ApplicationVersionInfoData appInfos, ProductType productType)
 		{
 			var productCode = ProductCodes[productType];
 			var convertedProducts = appInfos.Data

@@ -6,7 +6,7 @@ namespace myGPBuddyWidgetManager.Repositories
 {
 	public class SystemInformationRepository : ISystemInformationRepository
 	{
-        private readonly int _minClinicalSystemTypeIsInt;
+        private readonly int _minClinicalSystemTypeAsInt;
         private readonly int _maxClinicalSystemTypeAsInt;
 
         private const string HKCU = "HKEY_CURRENT_USER";
@@ -17,7 +17,7 @@ namespace myGPBuddyWidgetManager.Repositories
 		public SystemInformationRepository()
 		{
 			_maxClinicalSystemTypeAsInt = System.Enum.GetValues(typeof(ClinicalSystemType)).Cast<int>().Max();
-			_minClinicalSystemTypeIsInt = System.Enum.GetValues(typeof(ClinicalSystemType)).Cast<int>().Min();
+			_minClinicalSystemTypeAsInt = System.Enum.GetValues(typeof(ClinicalSystemType)).Cast<int>().Min();
         }
 
         public string GetInstalledVersionInformation()
@@ -28,7 +28,7 @@ namespace myGPBuddyWidgetManager.Repositories
 		public ClinicalSystemType? GetClinicalRecordsSystemType()
         {
             var clinicalSystemType = (int?)GetBuddyRegistryValue(ClinicalSystemRecordTypeValueName);
-            if (clinicalSystemType == null || clinicalSystemType < _minClinicalSystemTypeIsInt || clinicalSystemType > _maxClinicalSystemTypeAsInt)
+            if (clinicalSystemType == null || clinicalSystemType < _minClinicalSystemTypeAsInt || clinicalSystemType > _maxClinicalSystemTypeAsInt)
             {
                 return null;
             }

@@ -302,10 +302,10 @@ public class StateManager : IStateManager
 
     public string GetInstalledBuddyVersion()
     {
-        var v = _sysInfoRepository.GetInstalledVersionInformation();
-        _logger.Debug($"Widget version = {v}.", nameof(GetInstalledBuddyVersion));
+        var installedVersion = _sysInfoRepository.GetInstalledVersionInformation();
+        _logger.Debug($"Widget version = {installedVersion}.", nameof(GetInstalledBuddyVersion));
 
-        return v;
+        return installedVersion;
     }
 
     private ClinicalSystemType? GetClinicalRecordsSystemType()

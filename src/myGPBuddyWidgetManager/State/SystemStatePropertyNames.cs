@@ -3,7 +3,7 @@ namespace myGPBuddyWidgetManager.State
     public static class SystemStatePropertyNames 
     {
         public const string InstalledWidgetVersion = nameof(InstalledWidgetVersion);
-        public const string InstalledBwnVersion = "InstalledBwmVersion";
+        public const string InstalledBwmVersion = nameof(InstalledBwmVersion);
 
         public const string AvailableWidgetInfo = nameof(AvailableWidgetInfo);
         public const string AvailableBwmInfo = nameof(AvailableBwmInfo);

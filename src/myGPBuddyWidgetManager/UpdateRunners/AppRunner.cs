@@ -74,14 +74,14 @@ namespace myGPBuddyWidgetManager.UpdateRunners
             }
 
             string executableFileName = _executableTypes[productType];
-            string msiFilePath = _fileRepo.FindFileLocation(executableFileName, version, _pathProvider.GetExeSearchPaths());
-            if (string.IsNullOrWhiteSpace(msiFilePath))
+            string executableFilePath = _fileRepo.FindFileLocation(executableFileName, version, _pathProvider.GetExeSearchPaths());
+            if (string.IsNullOrWhiteSpace(executableFilePath))
             {
                 _logger.Error(executableFileName + " version " + version + " could not be found in any expected path.");
                 return;
             }
             _logger.Info($"Executing {productType} following installation.");
-            Process.Start(msiFilePath);
+            Process.Start(executableFilePath);
         }
 
         private bool IsExecutableFromHere(ProductType productType)

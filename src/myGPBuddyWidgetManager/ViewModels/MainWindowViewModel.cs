@@ -112,7 +112,7 @@ namespace myGPBuddyWidgetManager.ViewModels
                     SetAvailableWidgetVersion(appInfo.Value);
                     break;
                 case ProductType.BuddyWidgetManager:
-                    SetAvailableBwnVersion(appInfo.Value);
+                    SetAvailableBwmVersion(appInfo.Value);
                     break;
                 default:
                     _logger.Error($"Product Type {appInfo.Value.ProductType} is unknown.");
@@ -128,7 +128,7 @@ namespace myGPBuddyWidgetManager.ViewModels
         }
 
 
-        private void SetAvailableBwnVersion(ApplicationVersionInfo appInfo)
+        private void SetAvailableBwmVersion(ApplicationVersionInfo appInfo)
         {
             _availableBwmVersionInfo = appInfo;
             UpdateBwmToolTip = "Version " + appInfo.ProductVersion + " is available.";

@@ -15,7 +15,7 @@ internal class ConfigUpdater
         XmlDocument xmldoc = GetBuddyConfig();
         XmlNamespaceManager nsm = GetNamespaceManager(xmldoc);
 
-        UpdateBindingDependencyVersion(xmldoc.DocumentElement, GetNamespaceManager(xmldoc),
+        UpdateBindingDependencyVersion(xmldoc.DocumentElement, nsm,
             "System.Runtime.CompilerServices.Unsafe",
             new[] { ("oldVersion", "0.0.0.0-6.0.0.0"), ("newVersion", "6.0.0.0") });
 

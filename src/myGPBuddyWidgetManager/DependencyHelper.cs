@@ -66,7 +66,6 @@ namespace myGPBuddyWidgetManager
             Container.RegisterType<IWindowsUserFactory, WindowsUserFactory>();
             Container.RegisterSingleton<IDispatchProvider, DispatchProvider>();
             Container.RegisterSingleton<ITimeProvider, TimeProvider>();
-            Container.RegisterSingleton<ITimeProvider, TimeProvider>();
             Container.RegisterSingleton<IIntervalCheckerFactory, IntervalCheckerFactory>();
 
             Container.RegisterSingleton<IAppRunner, AppRunner>();

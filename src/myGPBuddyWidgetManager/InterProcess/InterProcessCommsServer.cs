@@ -191,7 +191,7 @@ namespace myGPBuddyWidgetManager.InterProcess
             var message = actionInfo.Message;
 
             _logger.Debug($"Received message ({message}).", nameof(OnPostRequestReceived));
-            _messageQueue.Enqueue(actionInfo.Message);
+            _messageQueue.Enqueue(message);
         }
 
         #endregion // Event Handlers

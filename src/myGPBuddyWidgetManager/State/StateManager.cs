@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using talnoVik.Common;
 using talnoVik.Common.Composition;
@@ -357,7 +358,7 @@ public class StateManager : IStateManager
             timer.Stop();
             PublishInstallationState(InstallRunnerState.Idle);
             timer = null;
-        }, AppLoadTimeInMilliseconds, -1);
+        }, AppLoadTimeInMilliseconds, Timeout.Infinite);
 
         timer.Start();
     }

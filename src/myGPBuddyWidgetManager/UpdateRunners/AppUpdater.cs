@@ -162,8 +162,7 @@ public class AppUpdater : IAppUpdater
     private string GetInstallParams(ApplicationVersionInfo appInfo, string msiPath)
     {
         var logPath = _fileSystemPathProvider.GetInstallerLogPath(appInfo.InstallerFileName);
-        var p = $@"/i ""{msiPath}"" {_settingsProvider.MsiLoggingParameter} ""{logPath}""";
-        return p.Trim();
+        return $@"/i ""{msiPath}"" {_settingsProvider.MsiLoggingParameter} ""{logPath}""".Trim();
     }
 
     private bool TryGetMsiPath(ApplicationVersionInfo appInfo, out string msiPath)

@@ -11,13 +11,13 @@ namespace talnoVik.Common.Desktop.Threading
     {
         private Dispatcher _dispatcher;
 
-        /// <inheritdoc cref="IDispatchProvider"/>"/>
+        /// <inheritdoc cref="IDispatchProvider"/>
         public void SetDispatcher(Dispatcher dispatcher)
         {
             _dispatcher = dispatcher;
         }
 
-        /// <inheritdoc cref="IDispatchProvider"/>"/>
+        /// <inheritdoc cref="IDispatchProvider"/>
         public void Invoke(Action action)
         {
             CheckDispatcher();

@@ -22,7 +22,7 @@ namespace talnoVik.Desktop.Common.ViewModels
         private const char ParamSeparator = ',';
         private const char PairSeparator = ':';
 
-        /// <inheritdoc cref="IValueConverter"/>>
+        /// <inheritdoc cref="IValueConverter"/>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             string param = parameter as string ?? string.Empty;
@@ -32,7 +32,7 @@ namespace talnoVik.Desktop.Common.ViewModels
             return values[boolValue];
         }
 
-        /// <inheritdoc cref="IValueConverter"/>>
+        /// <inheritdoc cref="IValueConverter"/>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             throw new NotImplementedException();

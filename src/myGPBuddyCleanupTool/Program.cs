@@ -42,6 +42,7 @@ internal class Program
     private const char CommentChar = '#';
 
     private static string _commandFilePath = string.Empty;
+    private static bool _isExecutingOptionCommand;
 
 
     private static void Main(string[] args)
@@ -185,7 +186,12 @@ internal class Program
             return false;
         }
 
+        // the option runs as a step of the command file: its messages join the file's, in one summary
+        List<Message> commandFileMessages = Messages.ToList();
+        _isExecutingOptionCommand = true;
         ExecuteOption(GetActionFromSelection(optionString[0]));
+        _isExecutingOptionCommand = false;
+        Messages.InsertRange(0, commandFileMessages);
         return true;
     }
 
@@ -197,7 +203,7 @@ internal class Program
             {
                 FileName = "msiexec.exe",
                 Arguments =
-                    $"/uninstall \"{msiPath}\" /quiet /l*vx+ \"{Path.GetTempPath()}\\mygp-uninstall-log{DateTime.Now:yyyyMMddhhmmss-ffff}.log\"",
+                    $"/uninstall \"{msiPath}\" /quiet /l*vx+ \"{Path.GetTempPath()}\\mygp-uninstall-log{DateTime.Now:yyyyMMddHHmmss-ffff}.log\"",
                 UseShellExecute = true
             }
         };
@@ -216,7 +222,7 @@ internal class Program
             {
                 FileName = "msiexec.exe",
                 Arguments =
-                    $"/i \"{msiPath}\" /quiet /l*vx+ \"{Path.GetTempPath()}\\mygp-install-log-{DateTime.Now:yyyyMMddhhmmss-ffff}.log\"",
+                    $"/i \"{msiPath}\" /quiet /l*vx+ \"{Path.GetTempPath()}\\mygp-install-log-{DateTime.Now:yyyyMMddHHmmss-ffff}.log\"",
                 UseShellExecute = true
             }
         };
@@ -424,6 +430,11 @@ internal class Program
 
     private static void PrintMessagesOfInterest()
     {
+        if (_isExecutingOptionCommand)
+        {
+            return;
+        }
+
         Console.WriteLine();
         Console.WriteLine("====================================");
         Console.WriteLine("              Summary");

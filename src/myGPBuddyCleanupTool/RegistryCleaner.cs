@@ -68,7 +68,7 @@ class RegistryCleaner : Logger
 
             if (rk is null)
             {
-                LogMessage($"{spec.Hive} {spec.TreePath} nothing to delete.", MessageType.Error);
+                LogMessage($"{spec.Hive} {spec.TreePath} nothing to delete.", MessageType.Warning);
                 return;
             }
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Xunit;
@@ -180,8 +181,9 @@ namespace myGPBuddy.Tests
             string commandFile = CreateFile(_home, "commands.txt");
             File.WriteAllLines(commandFile, new[]
             {
-                "# remove the logs, install, stop the process, then a failing uninstall",
+                "# empty the cache, remove the logs, install, stop the process, then a failing uninstall",
                 "",
+                "OPTION 3",
                 "OPTION 4",
                 $"INSTALL \"{package}\"",
                 "KILL \"killme\"",
@@ -196,6 +198,8 @@ namespace myGPBuddy.Tests
             Assert.True(running.WaitForExit(5000));
             Assert.Contains("Error executing UNINSTALL, further execution stopped.", output);
             Assert.True(File.Exists(buddyExe));
+            Assert.Single(Regex.Matches(output, "Summary"));
+            Assert.Equal(2, Regex.Matches(output, "Completion - myGPBuddyWidgetManager Cleaned").Count); // options 3 and 4
         }
 
         [Theory]
@@ -219,14 +223,19 @@ namespace myGPBuddy.Tests
             Assert.True(File.Exists(buddyLog));
         }
 
-        [Fact]
-        public void MissingRegistryTreeIsAWarningNotAnError()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)] // a machine that is already clean
+        public void MissingRegistryTreeIsAWarningNotAnError(bool companyKeyExists)
         {
-            CreateRegistryKey(UserStore, @"Software\talnoVik\other", "Other");
+            if (companyKeyExists)
+                CreateRegistryKey(UserStore, @"Software\talnoVik\other", "Other");
 
             string output = RunTool("1");
 
-            Assert.Contains(@"Warning - Could not remove subtree HKEY_CURRENT_USER - Software\talnoVik\myGPBuddy", output);
+            Assert.Contains(companyKeyExists
+                ? @"Warning - Could not remove subtree HKEY_CURRENT_USER - Software\talnoVik\myGPBuddy"
+                : @"Warning - HKEY_CURRENT_USER Software\talnoVik nothing to delete.", output);
             Assert.DoesNotContain("Error - ", output);
         }
 

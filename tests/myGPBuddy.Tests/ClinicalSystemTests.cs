@@ -8,6 +8,7 @@ using System.Threading;
 using myGPBuddyWidgetManager.AggregateEvents;
 using myGPBuddyWidgetManager.ClinicalSystems;
 using myGPBuddyWidgetManager.Data;
+using myGPBuddyWidgetManager.InterProcess;
 using myGPBuddyWidgetManager.Repositories.FileSystem;
 using myGPBuddyWidgetManager.State;
 using Xunit;
@@ -89,6 +90,18 @@ namespace myGPBuddy.Tests
 
             Assert.Equal("HELLO", reader.ReadLine());
             Assert.Equal("HEARTBEAT", reader.ReadLine());
+        }
+
+        [Fact]
+        public void PipeServerStoppedBeforeAnyClientConnectsClosesThePipe()
+        {
+            _widgetManager.StartPipeServer();
+            Thread.Sleep(1000); // the server waits for a client
+            _widgetManager.Resolve<IInterProcessCommsServer>().Stop();
+            Thread.Sleep(1000);
+
+            using NamedPipeClientStream pipe = new(".", WidgetManager.PipeName, PipeDirection.In);
+            Assert.Throws<TimeoutException>(() => pipe.Connect(1000));
         }
 
         [Fact]

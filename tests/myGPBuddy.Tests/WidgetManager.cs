@@ -163,7 +163,7 @@ namespace myGPBuddy.Tests
             Resolve<ISystemState>().ShutDown();
             if (_pipeServerStarted)
             {
-                // The server stops at its next message: a client lets one that waits for a connection reach it.
+                // A connected server stops at its next message: the client waits until it has closed the pipe.
                 Resolve<IInterProcessCommsServer>().Stop();
                 using NamedPipeClientStream pipe = new(".", PipeName, PipeDirection.In);
                 try

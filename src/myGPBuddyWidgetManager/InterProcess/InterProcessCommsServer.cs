@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace myGPBuddyWidgetManager.InterProcess
@@ -24,6 +25,7 @@ namespace myGPBuddyWidgetManager.InterProcess
         private bool _isRunning;
         private bool _restartRequested;
         private readonly ConcurrentQueue<string> _messageQueue = new ConcurrentQueue<string>();
+        private CancellationTokenSource _stopTokenSource = new CancellationTokenSource();
 
         public InterProcessCommsServer(IThreadingTimer heartbeatTimer, IEventAggregator eventAggregator, IBuddyLoggerFactory loggerFactory)
         {
@@ -45,6 +47,7 @@ namespace myGPBuddyWidgetManager.InterProcess
             _logger.Debug("Start called.", nameof(Start));
 
             _heartbeatTimer.Set(PumpHeartbeat, HeartbeatIntervalInMilliseconds, HeartbeatIntervalInMilliseconds);
+            _stopTokenSource = new CancellationTokenSource();
 
             // Fire and forget task to run the messaging code.
             Task.Run(
@@ -66,6 +69,7 @@ namespace myGPBuddyWidgetManager.InterProcess
             _heartbeatTimer.Stop();
 
             _messageQueue.Enqueue(_killServerMessage);
+            _stopTokenSource.Cancel(); // a loop that still waits for a client never reads the kill message
         }
 
         private void PumpHeartbeat(object state)
@@ -84,7 +88,7 @@ namespace myGPBuddyWidgetManager.InterProcess
 
             try
             {
-                using (var pipe = GetConnectedPipe())
+                using (var pipe = await GetConnectedPipe())
                 {
                     using (var writer = new StreamWriter(pipe))
                     {
@@ -104,7 +108,7 @@ namespace myGPBuddyWidgetManager.InterProcess
                     }
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || _stopTokenSource.IsCancellationRequested)
             {
                 _logger.Warn(ex.Message, nameof(RunMessageLoop));
             }
@@ -169,13 +173,17 @@ namespace myGPBuddyWidgetManager.InterProcess
             _restartRequested = true;
         }
 
-        private NamedPipeServerStream GetConnectedPipe()
+        private async Task<NamedPipeServerStream> GetConnectedPipe()
         {
-            var pipe = new NamedPipeServerStream(PipeName, PipeDirection.Out);
+            var pipe = new NamedPipeServerStream(PipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
             _logger.Debug("Waiting for pipe to connect.", nameof(GetConnectedPipe));
 
-            pipe.WaitForConnection();
+            // Stop ends the wait: the token cancels it, and closing the pipe ends it where a wait ignores the token.
+            using (_stopTokenSource.Token.Register(pipe.Dispose))
+            {
+                await pipe.WaitForConnectionAsync(_stopTokenSource.Token);
+            }
 
             _logger.Debug("Pipe connected.", nameof(GetConnectedPipe));
 

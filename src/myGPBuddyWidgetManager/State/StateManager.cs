@@ -140,8 +140,15 @@ public class StateManager : IStateManager
 
     private void PublishUpdates()
     {
-        var updates = new Dictionary<string, object>(_updates);
-        _updates.Clear();
+        var updates = new Dictionary<string, object>();
+        foreach (var propertyName in _updates.Keys)
+        {
+            // taken out one by one: an update added meanwhile stays for the next publish
+            if (_updates.TryRemove(propertyName, out var value))
+            {
+                updates[propertyName] = value;
+            }
+        }
         
         if (!updates.Any())
         {

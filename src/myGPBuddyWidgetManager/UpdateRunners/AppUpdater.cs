@@ -76,7 +76,15 @@ public class AppUpdater : IAppUpdater
                 return;
             }
 
-            InstallPackage(setup, appInfo);
+            try
+            {
+                InstallPackage(setup, appInfo);
+            }
+            catch (Exception)
+            {
+                ResetIsUpdating(this); // the installer could not start: a later request may try again
+                throw;
+            }
         });
     }
 

@@ -91,7 +91,21 @@ namespace myGPBuddyWidgetManager.UpdateRunners
 
 			_logger.Info("Installing " + msiPath, "OnUpdateRequestEvent");
 			_logger.Info("Installation parameters are '" + commands + "'.", "OnUpdateRequestEvent");
-			Process.Start("msiexec", commands);
+			try
+			{
+				// a failed or cancelled install leaves the installed version as it was, so nothing else resets the flag
+				Process installer = Process.Start("msiexec", commands);
+				installer.Exited += (sender, args) =>
+				{
+					if (installer.ExitCode != 0) ResetIsUpdating(installer);
+				};
+				installer.EnableRaisingEvents = true;
+			}
+			catch (Exception)
+			{
+				ResetIsUpdating(null);
+				throw;
+			}
 		}
 
 		private bool TryGetMsiPath(ApplicationVersionInfo appInfo, out string msiPath)
